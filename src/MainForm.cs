@@ -103,7 +103,7 @@ public sealed class MainForm : Form
     public MainForm()
     {
         Text = "Code Remote Manager PC Setup";
-        ClientSize = new Size(780, 620);
+        ClientSize = new Size(780, 650);
         MinimumSize = new Size(720, 590);
         MaximumSize = new Size(980, 760);
         StartPosition = FormStartPosition.CenterScreen;
@@ -934,9 +934,12 @@ public sealed class MainForm : Form
 
     /// <summary>
     /// UseShellExecute must be true so the URL opens in the default browser instead of being run as
-    /// an executable.
+    /// an executable. Mono's shell execute never reaches a URL handler, so on Unix xdg-open is
+    /// started with the URL instead.
     /// </summary>
-    private static void OpenUrl(string url) => Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+    private static void OpenUrl(string url) => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+        ? new ProcessStartInfo("xdg-open", url) { UseShellExecute = false }
+        : new ProcessStartInfo { FileName = url, UseShellExecute = true });
 
     private enum UiLanguage
     {
