@@ -406,8 +406,8 @@ public sealed class MainForm : Form
             RefreshStatus();
             if (codexPath is null || tailnetUrl is null)
             {
-                result.Text = L("Install and sign in to the required programs first.", "필수 프로그램의 설치와 로그인을 먼저 완료하세요.");
                 ShowStep(0);
+                result.Text = L("Install and sign in to the required programs first.", "필수 프로그램의 설치와 로그인을 먼저 완료하세요.");
                 return;
             }
             ShowStep(1);
