@@ -106,7 +106,7 @@ public sealed class WizardTests : IDisposable
     }
 
     [Fact]
-    public void PairingWritesSettingsPublishesRegistersAndShowsCode()
+    public async Task PairingWritesSettingsPublishesRegistersAndShowsCode()
     {
         sandbox.Tailscale();
         Registry.CurrentUser.CreateSubKey(RunKey)!.DeleteValue("Code Remote Manager Host", false);
@@ -119,8 +119,8 @@ public sealed class WizardTests : IDisposable
             Assert.NotNull(All(form).OfType<PictureBox>().Single().Image);
             Find<Button>(form, "Create a new code");
         });
-        new BackendConfigurationValidator(Path.Combine(AppContext.BaseDirectory, "node.exe"), Path.Combine(AppContext.BaseDirectory, "app", "backend", "src", "config-validator-cli.js"))
-            .ValidateAsync(sandbox.SettingsPath).GetAwaiter().GetResult();
+        await new BackendConfigurationValidator(Path.Combine(AppContext.BaseDirectory, "node.exe"), Path.Combine(AppContext.BaseDirectory, "app", "backend", "src", "config-validator-cli.js"))
+            .ValidateAsync(sandbox.SettingsPath);
         Assert.Contains("\"Proxy\": \"http://127.0.0.1:43111\"", Sandbox.Read(sandbox.TailscaleState));
         Assert.Contains("start-host.vbs", Registry.CurrentUser.OpenSubKey(RunKey)!.GetValue("Code Remote Manager Host") as string);
     }
