@@ -42,7 +42,7 @@ public sealed class StepProgress : Control
         var slot = Width / Math.Max(1, Labels.Length);
         using var bold = new Font(Font, FontStyle.Bold);
         using var number = new Font(Font.FontFamily, 9F, FontStyle.Bold);
-        var centred = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using var centred = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         for (var index = 0; index < Labels.Length; index++)
         {
             var left = index * slot;

@@ -1,7 +1,7 @@
 /*
- * One test a wizard job, through MainForm as Program starts it: the form is shown on its own STA
- * thread under Xvfb, controls are found by their text and clicked, and the message loop is pumped
- * until the result shows, for 30 seconds at most.
+ * One test a wizard job, through MainForm as Program starts it: the form is shown on one STA
+ * thread kept for the whole run, under Xvfb; controls are found by their text and clicked, and the
+ * message loop is pumped until the result shows, for 30 seconds at most.
  */
 using System.Collections.Concurrent;
 using System.Runtime.ExceptionServices;
