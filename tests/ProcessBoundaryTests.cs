@@ -57,9 +57,9 @@ public sealed class ProcessBoundaryTests : IDisposable
     [InlineData(null, "tailscale_exposure_unverified")]
     public void ExposureGuardRefusesATcpForwardToTheBackendAndAnUnreadableState(string? serve, string code)
     {
-        File.WriteAllText(sandbox.TailscaleState, $$"""{"signedIn":true,"serve":{{serve}}}""");
-        // With no serve state to read, the guard is pointed at a CLI that is not there.
+        // With no serve state given, the guard is pointed at a CLI that is not there.
         var tailscale = Path.Combine(serve is null ? sandbox.Home : Sandbox.StubBin, "tailscale.exe");
+        File.WriteAllText(sandbox.TailscaleState, $$"""{"signedIn":true,"serve":{{serve ?? "{}"}}}""");
 
         var error = Assert.Throws<TailscaleExposureException>(() => new TailscaleExposureGuard(tailscale).EnsureSafe(43110));
 
