@@ -8,8 +8,6 @@ namespace CodeRemoteManager.SetupApp.Tests;
 
 public sealed class ProcessBoundaryTests : IDisposable
 {
-    private static readonly string Node = Path.Combine(AppContext.BaseDirectory, "node.exe");
-    private static readonly string Scripts = Path.Combine(AppContext.BaseDirectory, "app", "backend", "src");
     private readonly Sandbox sandbox = new();
 
     public void Dispose() => sandbox.Dispose();
@@ -21,9 +19,9 @@ public sealed class ProcessBoundaryTests : IDisposable
         File.WriteAllText(settings, "{}");
 
         var refused = await Assert.ThrowsAsync<ConfigurationMigrationException>(() =>
-            new BackendConfigurationValidator(Node, Path.Combine(Scripts, "config-validator-cli.js")).ValidateAsync(settings));
+            new BackendConfigurationValidator(Sandbox.Node, Path.Combine(Sandbox.Scripts, "config-validator-cli.js")).ValidateAsync(settings));
         var missing = await Assert.ThrowsAsync<ConfigurationMigrationException>(() =>
-            new BackendConfigurationValidator(Path.Combine(sandbox.Home, "node.exe"), Path.Combine(Scripts, "config-validator-cli.js")).ValidateAsync(settings));
+            new BackendConfigurationValidator(Path.Combine(sandbox.Home, "node.exe"), Path.Combine(Sandbox.Scripts, "config-validator-cli.js")).ValidateAsync(settings));
 
         Assert.Equal("configuration_invalid", refused.Message);
         Assert.Equal("configuration_validation_failed", missing.Message);
@@ -34,7 +32,7 @@ public sealed class ProcessBoundaryTests : IDisposable
     {
         var settings = Path.Combine(sandbox.Home, "config.local.json");
         File.WriteAllText(settings, """{"allowedOrigins":["http://127.0.0.1:43111"]}""");
-        var launcher = new DevicePairingLauncher(Node, Path.Combine(Scripts, "device-pairing-cli.js"), settings);
+        var launcher = new DevicePairingLauncher(Sandbox.Node, Path.Combine(Sandbox.Scripts, "device-pairing-cli.js"), settings);
 
         var error = await Assert.ThrowsAsync<DevicePairingException>(() => launcher.CreateAsync("https://not-allowed.example"));
 

@@ -12,6 +12,11 @@ namespace CodeRemoteManager.SetupApp.Tests;
 internal sealed class Sandbox : IDisposable
 {
     public static readonly string StubBin = FindStubBin(AppContext.BaseDirectory);
+    /// <summary>
+    /// The bundle stand-ins that the build puts beside the exe, as MainForm finds them.
+    /// </summary>
+    public static readonly string Node = Path.Combine(AppContext.BaseDirectory, "node.exe");
+    public static readonly string Scripts = Path.Combine(AppContext.BaseDirectory, "app", "backend", "src");
     private static readonly string OriginalPath = Environment.GetEnvironmentVariable("PATH")!;
 
     public readonly string Home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "crm-test-" + Guid.NewGuid().ToString("N"))).FullName;

@@ -119,7 +119,7 @@ public sealed class WizardTests : IDisposable
             Assert.NotNull(All(form).OfType<PictureBox>().Single().Image);
             Find<Button>(form, "Create a new code");
         });
-        await new BackendConfigurationValidator(Path.Combine(AppContext.BaseDirectory, "node.exe"), Path.Combine(AppContext.BaseDirectory, "app", "backend", "src", "config-validator-cli.js"))
+        await new BackendConfigurationValidator(Sandbox.Node, Path.Combine(Sandbox.Scripts, "config-validator-cli.js"))
             .ValidateAsync(sandbox.SettingsPath);
         Assert.Contains("\"Proxy\": \"http://127.0.0.1:43111\"", Sandbox.Read(sandbox.TailscaleState));
         Assert.Contains("start-host.vbs", Registry.CurrentUser.OpenSubKey(RunKey)!.GetValue("Code Remote Manager Host") as string);
