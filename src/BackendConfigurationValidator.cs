@@ -35,6 +35,8 @@ public sealed class BackendConfigurationValidator
         try
         {
             using var process = Process.Start(psi) ?? throw new InvalidOperationException();
+            // Cancelling ends the script too, instead of leaving it running after the handle goes.
+            using var kill = cancellationToken.Register(() => { try { process.Kill(); } catch { } });
             // Both streams are drained at the same time as the wait, so a child that fills a
             // redirected pipe cannot stall before it exits.
             var discardOutput = process.StandardOutput.ReadToEndAsync(cancellationToken);

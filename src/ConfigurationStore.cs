@@ -135,10 +135,11 @@ public sealed class ConfigurationStore
                 File.Delete(transactionPath);
                 transactionStarted = false;
             }
-            catch
+            catch (Exception error)
             {
                 // Rollback copies the backup into a fresh rollback file and checks it before and
                 // after swapping it in. The rejected candidate is kept under a failed-config name.
+                // It runs without the caller's token, so a cancelled save is still undone.
                 if (replacementCompleted && backupPath is not null && File.Exists(backupPath))
                 {
                     try
@@ -149,12 +150,12 @@ public sealed class ConfigurationStore
                         {
                             File.Delete(rollbackTemporaryPath);
                         }
-                        var backupContent = await File.ReadAllTextAsync(backupPath, cancellationToken);
-                        await WriteFileDurablyAsync(rollbackTemporaryPath, backupContent, cancellationToken);
-                        await validateConfiguration(rollbackTemporaryPath, cancellationToken);
+                        var backupContent = await File.ReadAllTextAsync(backupPath, CancellationToken.None);
+                        await WriteFileDurablyAsync(rollbackTemporaryPath, backupContent, CancellationToken.None);
+                        await validateConfiguration(rollbackTemporaryPath, CancellationToken.None);
                         var failedBackupPath = Path.Combine(Path.GetDirectoryName(backupPath)!, FailedBackupFilename());
                         File.Replace(rollbackTemporaryPath, configPath, failedBackupPath);
-                        await validateConfiguration(configPath, cancellationToken);
+                        await validateConfiguration(configPath, CancellationToken.None);
                         File.Delete(transactionPath);
                         transactionStarted = false;
                     }
@@ -171,7 +172,7 @@ public sealed class ConfigurationStore
                     {
                         if (candidateHash is null ||
                             !File.Exists(configPath) ||
-                            await HashFileAsync(configPath, cancellationToken) != candidateHash)
+                            await HashFileAsync(configPath, CancellationToken.None) != candidateHash)
                         {
                             throw new InvalidOperationException();
                         }
@@ -184,14 +185,19 @@ public sealed class ConfigurationStore
                         throw new ConfigurationMigrationException("configuration_rollback_failed");
                     }
                 }
-                else if (!replacementCompleted && transactionStarted)
+                // A swap that moved the live file to the backup and then failed keeps the journal,
+                // so that RecoverAsync restores the live file from that backup.
+                else if (!replacementCompleted && transactionStarted && (backupPath is null || !File.Exists(backupPath)))
                 {
                     File.Delete(transactionPath);
                     transactionStarted = false;
                 }
                 // A failed save is reported as configuration_write_failed even after a clean
-                // rollback. The original exception is not passed on.
-                throw new ConfigurationMigrationException("configuration_write_failed");
+                // rollback. Only a live file changed before the swap keeps its own code; no other
+                // original exception is passed on.
+                throw error is ConfigurationMigrationException { Message: "configuration_changed" }
+                    ? error
+                    : new ConfigurationMigrationException("configuration_write_failed");
             }
         }
         finally
@@ -278,6 +284,7 @@ public sealed class ConfigurationStore
                 // currentHash equal to candidateHash.
                 if (currentHash == candidateHash || originalHash is not null && currentHash == originalHash)
                 {
+                    var liveIsValid = true;
                     try
                     {
                         await validateConfiguration(configPath, cancellationToken);
@@ -288,8 +295,17 @@ public sealed class ConfigurationStore
                         CleanupTransaction(transactionPath, temporaryPath);
                         throw new ConfigurationMigrationException("configuration_recovery_failed");
                     }
-                    CleanupTransaction(transactionPath, temporaryPath);
-                    return;
+                    // A candidate that fails its check in "replace" mode is undone from the backup
+                    // below.
+                    catch when (mode == "replace" && currentHash == candidateHash)
+                    {
+                        liveIsValid = false;
+                    }
+                    if (liveIsValid)
+                    {
+                        CleanupTransaction(transactionPath, temporaryPath);
+                        return;
+                    }
                 }
             }
 
@@ -308,8 +324,9 @@ public sealed class ConfigurationStore
                 return;
             }
 
-            // In "replace" mode, when the live file is missing or matches neither hash, it is
-            // rebuilt from the backup. The backup must hash to originalHash.
+            // In "replace" mode, when the live file is missing, matches neither hash or is a
+            // candidate that fails its check, it is rebuilt from the backup. The backup must hash
+            // to originalHash.
             if (mode == "replace" && backupFile is not null)
             {
                 var configDirectory = Path.GetDirectoryName(configPath)!;

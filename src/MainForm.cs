@@ -6,7 +6,7 @@
  * once and re-parented into each new layout. RefreshStatus fills the codexPath, tailscalePath and
  * tailnetUrl fields that gate Next, StartPairing and FinishSetupAsync. Pairing and finishing both
  * go through EnsureHostConfiguredAsync, which does the host work once and then sets hostPrepared
- * so later calls skip it.
+ * so later calls skip it until another project folder is chosen.
  */
 using System.Linq;
 using System.Diagnostics;
@@ -75,8 +75,8 @@ public sealed class MainForm : Form
     private readonly bool hasExistingConfiguration;
     private int currentStep;
     /// <summary>
-    /// Set only after every host step has succeeded. A failure partway leaves it false, so the next
-    /// attempt repeats the whole sequence.
+    /// Set only after every host step has succeeded, and cleared when another project folder is
+    /// chosen. A failure partway leaves it false, so the next attempt repeats the whole sequence.
     /// </summary>
     private bool hostPrepared;
     /// <summary>
@@ -114,6 +114,7 @@ public sealed class MainForm : Form
         codexAction.Click += OpenCodex;
         tailscaleAction.Click += OpenTailscale;
         pairingAction.Click += StartPairing;
+        projectPath.TextChanged += (_, _) => hostPrepared = false;
         pairingTimer.Tick += (_, _) => UpdatePairingDisplay();
         // ShowStep clamps its argument, so this never leaves the 0–2 range.
         backButton.Click += (_, _) => ShowStep(currentStep - 1);
@@ -407,6 +408,7 @@ public sealed class MainForm : Form
             if (codexPath is null || tailnetUrl is null)
             {
                 ShowStep(0);
+                result.ForeColor = Danger;
                 result.Text = L("Install and sign in to the required programs first.", "필수 프로그램의 설치와 로그인을 먼저 완료하세요.");
                 return;
             }
@@ -420,6 +422,7 @@ public sealed class MainForm : Form
             // ProjectSelectionIsValid).
             if (!ProjectSelectionIsValid())
             {
+                result.ForeColor = Danger;
                 result.Text = L("Choose a project folder to use.", "사용할 프로젝트 폴더를 선택하세요.");
                 return;
             }
@@ -640,16 +643,23 @@ public sealed class MainForm : Form
         if (codexPath is null || tailscalePath is null || tailnetUrl is null)
         {
             ShowStep(0);
+            result.ForeColor = Danger;
             result.Text = L("Install and sign in to the required programs first.", "필수 프로그램의 설치와 로그인을 먼저 완료하세요.");
             return;
         }
         if (!ProjectSelectionIsValid())
         {
             ShowStep(1);
+            result.ForeColor = Danger;
             result.Text = L("Choose a project folder to use.", "사용할 프로젝트 폴더를 선택하세요.");
             return;
         }
 
+        // As in StartPairing, both buttons are disabled while the host is configured, so a second
+        // Finish or a pairing cannot run EnsureHostConfiguredAsync alongside this one. finally
+        // re-enables Pair, and Next only while the host work has not succeeded.
+        pairingAction.Enabled = false;
+        nextButton.Enabled = false;
         try
         {
             await EnsureHostConfiguredAsync();
@@ -674,6 +684,11 @@ public sealed class MainForm : Form
         {
             result.ForeColor = Danger;
             result.Text = L("The host could not start. Close the existing Code Remote Manager host and try again.", "호스트를 시작하지 못했습니다. 기존 Code Remote Manager를 종료한 뒤 다시 시도하세요.");
+        }
+        finally
+        {
+            pairingAction.Enabled = true;
+            nextButton.Enabled = !hostPrepared;
         }
     }
 
@@ -762,7 +777,7 @@ public sealed class MainForm : Form
     /// </summary>
     private void RunTailscaleServe()
     {
-        var process = Process.Start(new ProcessStartInfo
+        using var process = Process.Start(new ProcessStartInfo
         {
             FileName = tailscalePath,
             Arguments = "serve --bg --yes http://127.0.0.1:43111",
@@ -796,7 +811,7 @@ public sealed class MainForm : Form
             Arguments = $"\"{Path.Combine(AppContext.BaseDirectory, "start-host.vbs")}\"",
             UseShellExecute = false,
             CreateNoWindow = true
-        });
+        })?.Dispose();
     }
 
     /// <summary>
@@ -805,7 +820,7 @@ public sealed class MainForm : Form
     /// </summary>
     private static string RunCapture(string file, string arguments)
     {
-        var process = Process.Start(new ProcessStartInfo { FileName = file, Arguments = arguments, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true })!;
+        using var process = Process.Start(new ProcessStartInfo { FileName = file, Arguments = arguments, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true })!;
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit(10_000);
         return output;

@@ -98,9 +98,9 @@ public static class ConfigurationMigration
             throw new ConfigurationMigrationException("configuration_project_required");
         }
 
-        // For example, a project at C:\src\app gives projectsRoot C:\src, and a drive root has no
-        // parent, so the path itself is used.
-        var projectPath = Path.GetFullPath(input.ProjectPath);
+        // For example, a project at C:\src\app or C:\src\app\ gives projectsRoot C:\src, and a
+        // drive root has no parent, so the path itself is used.
+        var projectPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(input.ProjectPath));
         // workspaces starts empty, and MergeWorkspace then adds the project, because ProjectPath
         // is non-null on this path.
         return new JsonObject
@@ -166,7 +166,7 @@ public static class ConfigurationMigration
         {
             null => new JsonArray(),
             JsonArray existing => existing,
-            _ => throw new InvalidOperationException("configuration_invalid"),
+            _ => throw new ConfigurationMigrationException("configuration_invalid"),
         };
         config["allowedOrigins"] = origins;
         var exactOrigins = new HashSet<string>(StringComparer.Ordinal);
@@ -174,7 +174,7 @@ public static class ConfigurationMigration
         {
             if (node is not JsonValue { } value || !value.TryGetValue<string>(out var origin))
             {
-                throw new InvalidOperationException("configuration_invalid");
+                throw new ConfigurationMigrationException("configuration_invalid");
             }
 
             exactOrigins.Add(origin);
@@ -199,7 +199,7 @@ public static class ConfigurationMigration
         }
 
         var workspaces = config["workspaces"] as JsonArray
-            ?? throw new InvalidOperationException("configuration_invalid");
+            ?? throw new ConfigurationMigrationException("configuration_invalid");
         // Paths are compared as full paths and case-insensitively, so C:\Src\App matches an entry
         // stored as c:\src\app and adds nothing.
         var canonicalPath = Path.GetFullPath(selectedPath);
@@ -208,7 +208,7 @@ public static class ConfigurationMigration
             if (node is not JsonObject { } workspace || workspace["path"] is not JsonValue pathValue
                 || !pathValue.TryGetValue<string>(out var existingPath))
             {
-                throw new InvalidOperationException("configuration_invalid");
+                throw new ConfigurationMigrationException("configuration_invalid");
             }
 
             if (string.Equals(Path.GetFullPath(existingPath), canonicalPath, StringComparison.OrdinalIgnoreCase))

@@ -19,6 +19,7 @@ public sealed class ConfigurationMigrationTests
         Assert.Equal(1, settings["schemaVersion"]!.GetValue<int>());
         Assert.Equal(43110, settings["port"]!.GetValue<int>());
         Assert.Equal("/srv/projects", settings["projectsRoot"]!.GetValue<string>());
+        Assert.Equal("/srv/projects", ConfigurationMigration.BuildCandidate(null, Input with { ProjectPath = "/srv/projects/app/" }, Defaults)["projectsRoot"]!.GetValue<string>());
         Assert.Equal("/var/crm/data", settings["dataDir"]!.GetValue<string>());
         Assert.Equal("/home/user/.codex", settings["accounts"]![0]!["codexHome"]!.GetValue<string>());
         Assert.Equal(":danger-full-access", settings["permissionCeiling"]!["permissionProfile"]!.GetValue<string>());

@@ -1,6 +1,7 @@
 /*
  * The journaled save of ConfigurationStore: backups and their pruning, a candidate the validator
- * refuses before or after the swap, and RecoverAsync on what an interrupted save leaves behind.
+ * refuses before or after the swap or a swap that fails halfway, and RecoverAsync on what an
+ * interrupted save leaves behind, a replaced file that fails its check among it.
  * The validator here refuses any file that holds "bad", or a live file that holds "torn".
  */
 using System.Security.Cryptography;
@@ -65,6 +66,24 @@ public sealed class ConfigurationStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task ASwapThatFailsAfterMovingTheLiveFileAwayIsUndoneByRecovery()
+    {
+        await store.SaveAsync(configPath, Settings("good"));
+        var before = File.ReadAllText(configPath);
+        var halfSwap = new ConfigurationStore(Validate, (source, destination, backup) =>
+        {
+            File.Move(destination, backup);
+            throw new IOException("replacement not moved");
+        });
+
+        await Assert.ThrowsAsync<ConfigurationMigrationException>(() => halfSwap.SaveAsync(configPath, Settings("next")));
+        await store.RecoverAsync(configPath);
+
+        Assert.Equal(before, File.ReadAllText(configPath));
+        Assert.Equal([configPath], Directory.GetFiles(directory));
+    }
+
+    [Fact]
     public async Task RecoveryFinishesAnInterruptedCreate()
     {
         File.WriteAllText(configPath + ".pending", "{\"value\":\"new\"}");
@@ -76,13 +95,15 @@ public sealed class ConfigurationStoreTests : IDisposable
         Assert.Equal([configPath], Directory.GetFiles(directory));
     }
 
-    [Fact]
-    public async Task RecoveryUndoesAnInterruptedReplaceFromItsBackup()
+    [Theory]
+    [InlineData("{\"value\":\"half written", "{\"value\":\"new\"}")]
+    [InlineData("{\"value\":\"torn\"}", "{\"value\":\"torn\"}")]
+    public async Task RecoveryUndoesAnInterruptedReplaceFromItsBackup(string live, string candidate)
     {
         Directory.CreateDirectory(Path.Combine(directory, "config-backups"));
         File.WriteAllText(Path.Combine(directory, "config-backups", "config.local.old.json"), "{\"value\":\"old\"}");
-        File.WriteAllText(configPath, "{\"value\":\"half written");
-        Journal("replace", "{\"value\":\"new\"}", "{\"value\":\"old\"}", "config.local.old.json");
+        File.WriteAllText(configPath, live);
+        Journal("replace", candidate, "{\"value\":\"old\"}", "config.local.old.json");
 
         await store.RecoverAsync(configPath);
 

@@ -118,7 +118,17 @@ public sealed class WizardTests : IDisposable
             Assert.Single(All(form).OfType<Label>(), label => Regex.IsMatch(label.Text, "^[0-9A-HJKMNP-TV-Z]{4}(-[0-9A-HJKMNP-TV-Z]{4}){2}$"));
             Assert.NotNull(All(form).OfType<PictureBox>().Single().Image);
             Find<Button>(form, "Create a new code");
+            // Another folder chosen after pairing is saved by Finish.
+            Click(form, "Back");
+            WaitFor(form, "Choose a project folder");
+            All(form).OfType<TextBox>().Single(box => box.Visible).Text = sandbox.Home;
+            Click(form, "Next");
+            WaitFor(form, "Connect your phone");
+            Click(form, "Finish setup");
+            WaitFor(form, "Setup is complete. Opening Code Remote Manager.");
         });
+        var workspaces = JsonNode.Parse(File.ReadAllText(sandbox.SettingsPath))!["workspaces"]!.AsArray();
+        Assert.Contains(sandbox.Home, workspaces.Select(workspace => workspace!["path"]!.GetValue<string>()));
         await new BackendConfigurationValidator(Sandbox.Node, Path.Combine(Sandbox.Scripts, "config-validator-cli.js"))
             .ValidateAsync(sandbox.SettingsPath);
         Assert.Contains("\"Proxy\": \"http://127.0.0.1:43111\"", Sandbox.Read(sandbox.TailscaleState));
@@ -133,6 +143,9 @@ public sealed class WizardTests : IDisposable
         {
             ToStep(form, 2);
             Click(form, "Finish setup");
+            // Neither a second Finish nor a pairing can start while this one runs.
+            Assert.False(Find<Button>(form, "Finish setup").Enabled);
+            Assert.False(Find<Button>(form, "Create pairing code").Enabled);
             WaitFor(form, "Setup is complete. Opening Code Remote Manager.");
         });
         Assert.Contains("http://127.0.0.1:43111", Sandbox.Read(sandbox.BrowserLog));
