@@ -145,7 +145,7 @@ public static class ConfigurationMigration
         {
             // Each entry must be an object whose id is a non-empty string, so a numeric id or a
             // missing id fails here.
-            if (entry is not JsonObject { } record || record["id"] is not JsonValue idNode
+            if (entry is not JsonObject record || record["id"] is not JsonValue idNode
                 || !idNode.TryGetValue<string>(out var id) || string.IsNullOrEmpty(id))
             {
                 throw new ConfigurationMigrationException("configuration_invalid");
@@ -172,7 +172,7 @@ public static class ConfigurationMigration
         var exactOrigins = new HashSet<string>(StringComparer.Ordinal);
         foreach (var node in origins)
         {
-            if (node is not JsonValue { } value || !value.TryGetValue<string>(out var origin))
+            if (node is not JsonValue value || !value.TryGetValue<string>(out var origin))
             {
                 throw new ConfigurationMigrationException("configuration_invalid");
             }
@@ -205,7 +205,7 @@ public static class ConfigurationMigration
         var canonicalPath = Path.GetFullPath(selectedPath);
         foreach (var node in workspaces)
         {
-            if (node is not JsonObject { } workspace || workspace["path"] is not JsonValue pathValue
+            if (node is not JsonObject workspace || workspace["path"] is not JsonValue pathValue
                 || !pathValue.TryGetValue<string>(out var existingPath))
             {
                 throw new ConfigurationMigrationException("configuration_invalid");
