@@ -665,9 +665,8 @@ public sealed class MainForm : Form
             await EnsureHostConfiguredAsync();
             result.ForeColor = Success;
             result.Text = L("Setup is complete. Opening Code Remote Manager.", "설정이 완료되었습니다. Code Remote Manager를 여는 중입니다.");
-            // Next stays disabled after success. The page opened next is on the same local port
-            // that RunTailscaleServe publishes.
-            nextButton.Enabled = false;
+            // Next stays disabled after success (see finally). The page opened next is on the same
+            // local port that RunTailscaleServe publishes.
             OpenUrl("http://127.0.0.1:43111");
         }
         catch (ConfigurationMigrationException)

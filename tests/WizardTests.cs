@@ -147,6 +147,7 @@ public sealed class WizardTests : IDisposable
             Assert.False(Find<Button>(form, "Finish setup").Enabled);
             Assert.False(Find<Button>(form, "Create pairing code").Enabled);
             WaitFor(form, "Setup is complete. Opening Code Remote Manager.");
+            Assert.False(Find<Button>(form, "Finish setup").Enabled);
         });
         Assert.Contains("http://127.0.0.1:43111", Sandbox.Read(sandbox.BrowserLog));
     }
